@@ -67,15 +67,14 @@ public sealed class CollectorRunner
         });
 
     /// <summary>
-    /// Log usage, VLF and tempdb collection are always on for the monthly run, and only lock
-    /// escalation follows the policy.
+    /// Log usage, VLF, tempdb and lock escalation each follow the monthly policy's own flag.
     /// </summary>
     public Task<string> RunMonthlyAsync(AgentConfig config, MonthlyOptionalCollectionPolicy options, CancellationToken cancellationToken) =>
         RunAsync("monthly", config, cancellationToken, new Dictionary<string, bool>
         {
-            ["CollectLogUsage"] = true,
-            ["CollectVlf"] = true,
-            ["CollectTempDb"] = true,
+            ["CollectLogUsage"] = options.LogUsage,
+            ["CollectVlf"] = options.Vlf,
+            ["CollectTempDb"] = options.TempDb,
             ["CollectLockEscalation"] = options.LockEscalation
         });
 
@@ -201,7 +200,7 @@ public sealed class CollectorRunner
         };
         if (embeddedName is not null)
         {
-            var embeddedPath = Path.Combine(AppContext.BaseDirectory, embeddedName);
+            var embeddedPath = Path.Combine(AppContext.BaseDirectory, embeddedName.Replace('\\', Path.DirectorySeparatorChar));
             if (File.Exists(embeddedPath))
             {
                 var sql = await File.ReadAllTextAsync(embeddedPath, cancellationToken);

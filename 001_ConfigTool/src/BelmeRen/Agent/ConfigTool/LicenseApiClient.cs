@@ -68,7 +68,7 @@ internal static class LicenseApiClient
     {
         // Splits at the first backslash only: "SRV01\SQLEXPRESS" gives "SQLEXPRESS", "." gives
         // null, and "SRV01\" loses its empty tail and also gives null.
-        var parts = sqlServerName.Split('\\', 2, StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+        var parts = sqlServerName.Split(new[] { '\\' }, 2).Select(part => part.Trim()).Where(part => part.Length > 0).ToArray();
         return parts.Length == 2 ? parts[1] : null;
     }
 
