@@ -27,7 +27,7 @@ internal sealed class MainForm : Form
     private readonly Button _save = new() { Text = "Save", AutoSize = true };
     private readonly Button _activate = new() { Text = "Activate", AutoSize = true };
     private readonly Button _verify = new() { Text = "Verify", AutoSize = true };
-    private readonly Label _status = new() { AutoSize = true, Dock = DockStyle.Bottom, Padding = new Padding(8) };
+    private readonly Label _status = new() { Dock = DockStyle.Bottom, Height = 56, Padding = new Padding(8) };
     private readonly TableLayoutPanel _layout = new() { Dock = DockStyle.Fill, ColumnCount = 2, AutoScroll = true, Padding = new Padding(8) };
 
     public MainForm()
