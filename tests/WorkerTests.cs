@@ -1,7 +1,8 @@
 /*
  * The agent's cycle, run by the service's own host against both stand-ins with the realtime
- * interval cut to one second. One run of two cycles serves the first group of tests; the offline
- * queue's test stops and restarts the cloud stand-in under its own run.
+ * interval cut to one second. One run of two cycles serves the first group of tests; the due-date
+ * and failing-collector test and the offline queue's test, which stops and restarts the cloud
+ * stand-in, each have a run of their own.
  */
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -86,6 +87,32 @@ public sealed class WorkerTests(AgentRun run) : IClassFixture<AgentRun>
         Assert.Contains("@CollectVlf bit = 0;", batch);
         Assert.Contains("@CollectTempDb bit = 1;", batch);
         Assert.Contains("@CollectLockEscalation bit = 0;", batch);
+    }
+}
+
+public sealed class CollectionRuleTests
+{
+    [Fact]
+    public async Task CollectionsNotDue_AreSkipped_AndAFailingCollectorIsTheLastError_AndIsTriedAgain()
+    {
+        await using var standIns = new StandIns();
+        AgentRun.UseOneSecondInterval(standIns);
+        Directory.CreateDirectory(Path.Combine(standIns.Files, "collectors", "daily"));
+        File.WriteAllText(Path.Combine(standIns.Files, "collectors", "daily", "2026.12.01.1.sql"), "SELEC broken FROM");
+        await standIns.StartCloudAsync();
+        var config = standIns.WriteConfig();
+        config.LastWeeklyCollectedDate = DateTime.Today.AddDays(-6).ToString("yyyy-MM-dd");
+        config.LastMonthlyCollectedDate = DateTime.Today.ToString("yyyy-MM-01");
+        AgentConfigStore.Save(config);
+        using var service = StandIns.RunService();
+        await StandIns.WaitForAsync(() => standIns.Kept("heartbeat").Length >= 2, "two heartbeats", service);
+
+        Assert.Empty(standIns.Kept("telemetry-weekly"));
+        Assert.Empty(standIns.Kept("telemetry-monthly"));
+        Assert.Empty(standIns.Kept("telemetry-daily"));
+        Assert.NotEmpty(standIns.Kept("telemetry-realtime"));
+        Assert.Null(AgentConfigStore.Load().LastDailyCollectedDate);
+        Assert.All(standIns.Kept("heartbeat").Take(2), heartbeat => Assert.StartsWith("daily collection failed", heartbeat.GetProperty("last_error").GetString()));
     }
 }
 

@@ -241,7 +241,7 @@ public sealed class TdsStandIn : IDisposable
 
         public void Error(int number, byte severity, string message, int line)
         {
-            var body = Token(writer =>
+            Token(0xAA, writer =>
             {
                 writer.Write(number);
                 writer.Write((byte)1);
@@ -251,36 +251,27 @@ public sealed class TdsStandIn : IDisposable
                 BVarChar(writer, "");
                 writer.Write(line);
             });
-            _writer.Write((byte)0xAA);
-            _writer.Write((ushort)body.Length);
-            _writer.Write(body);
         }
 
         public void DatabaseChange(string database)
         {
-            var body = Token(writer =>
+            Token(0xE3, writer =>
             {
                 writer.Write((byte)1);
                 BVarChar(writer, database);
                 BVarChar(writer, "master");
             });
-            _writer.Write((byte)0xE3);
-            _writer.Write((ushort)body.Length);
-            _writer.Write(body);
         }
 
         public void LoginAck(string programName)
         {
-            var body = Token(writer =>
+            Token(0xAD, writer =>
             {
                 writer.Write((byte)1);
                 writer.Write(new byte[] { 0x74, 0x00, 0x00, 0x04 });
                 BVarChar(writer, programName);
                 writer.Write(new byte[] { 16, 0, 0x03, 0xE8 });
             });
-            _writer.Write((byte)0xAD);
-            _writer.Write((ushort)body.Length);
-            _writer.Write(body);
         }
 
         /// <summary>
@@ -309,11 +300,16 @@ public sealed class TdsStandIn : IDisposable
             Done(0x0010, 0xC1, count);
         }
 
-        private static byte[] Token(Action<BinaryWriter> write)
+        /// <summary>
+        /// A token of variable length: its type, then the ushort length of what follows.
+        /// </summary>
+        private void Token(byte type, Action<BinaryWriter> write)
         {
-            var buffer = new MemoryStream();
-            write(new BinaryWriter(buffer, Encoding.Unicode));
-            return buffer.ToArray();
+            var body = new MemoryStream();
+            write(new BinaryWriter(body, Encoding.Unicode));
+            _writer.Write(type);
+            _writer.Write((ushort)body.Length);
+            _writer.Write(body.ToArray());
         }
 
         private static void BVarChar(BinaryWriter writer, string value)
