@@ -1,10 +1,8 @@
 /*
  * The collector runner as the service creates it, against the SQL Server stand-in, which answers a
  * batch with <batch> holding the text it received; and the collector release cache, with releases
- * from the cloud stand-in and ones signed here with the same development key.
+ * from the cloud stand-in and ones signed here through its signing with the same development key.
  */
-using System.Security.Cryptography;
-using System.Text;
 using System.Xml.Linq;
 using BelmeRen.Agent.Service;
 using ServiceStore = BelmeRen.Agent.Service.Infrastructure.AgentConfigStore;
@@ -72,11 +70,7 @@ public sealed class CollectorRunnerTests
 
     private static CollectorSqlResponse Sign(string sql, string version, StandIns standIns)
     {
-        var checksum = CollectorRunner.Sha256Hex(sql);
-        using var rsa = RSA.Create();
-        rsa.ImportFromPem(File.ReadAllText(Path.Combine(standIns.Files, "collector_signing_private.pem")));
-        var payload = Encoding.UTF8.GetBytes($"BelmeRen-Collector-v1\nrealtime\n{version}\n{checksum}\n{sql}");
-        var signature = Convert.ToBase64String(rsa.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pss));
+        var (checksum, signature) = CloudApiStandIn.Sign("realtime", version, sql, File.ReadAllText(Path.Combine(standIns.Files, "collector_signing_private.pem")));
         return new CollectorSqlResponse("realtime", version, checksum, signature, "dev-key-1", "RSA-PSS-SHA256", sql);
     }
 }

@@ -28,11 +28,12 @@ public sealed class StandIns : IAsyncDisposable
     {
         Files = Directory.CreateTempSubdirectory("belmeren-cloud-").FullName;
         Received = Path.Combine(Files, "received");
-        foreach (var file in Directory.GetFiles(Path.Combine(RepoRoot, "stubs", "CloudApi"), "*.*", SearchOption.AllDirectories)
+        var source = Path.Combine(RepoRoot, "stubs", "CloudApi");
+        foreach (var file in Directory.GetFiles(source, "*.*", SearchOption.AllDirectories)
                      .Where(file => file.EndsWith(".json") || file.EndsWith(".pem") || file.EndsWith(".sql"))
                      .Where(file => !file.Contains("/bin/") && !file.Contains("/obj/")))
         {
-            var target = Path.Combine(Files, Path.GetRelativePath(Path.Combine(RepoRoot, "stubs", "CloudApi"), file));
+            var target = Path.Combine(Files, Path.GetRelativePath(source, file));
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             File.Copy(file, target);
         }

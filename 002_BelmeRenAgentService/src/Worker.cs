@@ -27,9 +27,6 @@ public sealed class Worker : BackgroundService
     /// </summary>
     private AgentPolicyResponse? _policy;
     private AgentScheduleResponse? _schedule;
-    private DateTime? _settingsSyncedAt;
-    private string? _settingsSyncStatus;
-    private string? _settingsSyncError;
 
     public Worker(AgentConfigStore store, OfflineQueue queue, AgentApiClient api, CollectorRunner runner, ILogger<Worker> logger)
     {
@@ -53,8 +50,7 @@ public sealed class Worker : BackgroundService
                 _logger.LogError(ex, "Agent cycle failed");
             }
 
-            var realtime = _schedule?.Schedules.FirstOrDefault(item => item.CollectType == "realtime");
-            await Task.Delay(TimeSpan.FromSeconds(realtime?.IntervalSeconds ?? DefaultIntervalSeconds), stoppingToken);
+            await Task.Delay(TimeSpan.FromSeconds(ScheduleItem("realtime")?.IntervalSeconds ?? DefaultIntervalSeconds), stoppingToken);
         }
     }
 
@@ -88,9 +84,8 @@ public sealed class Worker : BackgroundService
         });
 
         var synced = await Step("Settings sync", () => SyncSettingsAsync(config, cancellationToken));
-        _settingsSyncedAt = DateTime.Now;
-        _settingsSyncStatus = synced ? "ok" : "error";
-        _settingsSyncError = synced ? null : lastError;
+        var settingsSyncedAt = DateTime.Now;
+        var settingsSyncError = synced ? null : lastError;
 
         var databases = Array.Empty<string>();
         var sqlReachable = await Step("Database inventory", async () => databases = await _runner.GetUserDatabasesAsync(config, cancellationToken));
@@ -117,27 +112,28 @@ public sealed class Worker : BackgroundService
             });
 
             var today = DateTime.Today;
+            var todayText = today.ToString(DateFormat, CultureInfo.InvariantCulture);
             if (policy.CollectRealtime && IsScheduled("realtime"))
             {
                 await Collect("realtime", () => _runner.RunRealtimeAsync(config, cancellationToken));
             }
 
-            if (policy.CollectDaily && IsScheduled("daily") && config.LastDailyCollectedDate != today.ToString(DateFormat, CultureInfo.InvariantCulture)
+            if (policy.CollectDaily && IsScheduled("daily") && config.LastDailyCollectedDate != todayText
                 && await Collect("daily", () => _runner.RunDailyAsync(config, policy.DailyOptional, cancellationToken)))
             {
-                config.LastDailyCollectedDate = today.ToString(DateFormat, CultureInfo.InvariantCulture);
+                config.LastDailyCollectedDate = todayText;
             }
 
             if (policy.CollectWeekly && IsScheduled("weekly") && !(ParseDate(config.LastWeeklyCollectedDate) > today.AddDays(-7))
                 && await Collect("weekly", () => _runner.RunWeeklyAsync(config, policy.WeeklyOptional, cancellationToken)))
             {
-                config.LastWeeklyCollectedDate = today.ToString(DateFormat, CultureInfo.InvariantCulture);
+                config.LastWeeklyCollectedDate = todayText;
             }
 
             if (policy.CollectMonthly && IsScheduled("monthly") && !(ParseDate(config.LastMonthlyCollectedDate) is { } lastMonthly && lastMonthly.Year == today.Year && lastMonthly.Month == today.Month)
                 && await Collect("monthly", () => _runner.RunMonthlyAsync(config, policy.MonthlyOptional, cancellationToken)))
             {
-                config.LastMonthlyCollectedDate = today.ToString(DateFormat, CultureInfo.InvariantCulture);
+                config.LastMonthlyCollectedDate = todayText;
             }
         }
 
@@ -163,9 +159,9 @@ public sealed class Worker : BackgroundService
                 _policy?.Version,
                 scheduleVersion,
                 await _runner.GetAppliedCollectorVersionsAsync(cancellationToken),
-                _settingsSyncedAt,
-                _settingsSyncStatus,
-                _settingsSyncError,
+                settingsSyncedAt,
+                synced ? "ok" : "error",
+                settingsSyncError,
                 cancellationToken);
         }
         catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
@@ -241,8 +237,10 @@ public sealed class Worker : BackgroundService
     /// <summary>
     /// A collection without a schedule item runs; one with an item runs only while it is enabled.
     /// </summary>
-    private bool IsScheduled(string collectType) =>
-        _schedule?.Schedules.FirstOrDefault(item => item.CollectType == collectType)?.IsEnabled ?? true;
+    private bool IsScheduled(string collectType) => ScheduleItem(collectType)?.IsEnabled ?? true;
+
+    private AgentScheduleItem? ScheduleItem(string collectType) =>
+        _schedule?.Schedules.FirstOrDefault(item => item.CollectType == collectType);
 
     private static DateTime? ParseDate(string? value) =>
         DateTime.TryParseExact(value, DateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var date) ? date : null;

@@ -73,7 +73,6 @@ public static class CloudApiStandIn
     /// </summary>
     private static IResult RefuseLicence(HttpContext context)
     {
-        context.Response.StatusCode = 403;
         context.Features.Get<IHttpResponseFeature>()!.ReasonPhrase = LicenceRefusal;
         return Results.Json(new { detail = LicenceRefusal }, statusCode: 403);
     }
@@ -86,19 +85,24 @@ public static class CloudApiStandIn
         return Results.Ok(new { status = "ok" });
     }
 
-    /// <summary>
-    /// Signs RSA-PSS-SHA256 over the label line, type, version, lowercase hex checksum and the
-    /// LF-normalized script, joined by LF: the payload the agent verifies.
-    /// </summary>
     private static CollectorRelease Release(string files, string type, string version)
     {
         var sql = File.ReadAllText(Path.Combine(files, "collectors", type, version + ".sql")).Replace("\r\n", "\n");
+        var (checksum, signature) = Sign(type, version, sql, File.ReadAllText(Path.Combine(files, "collector_signing_private.pem")));
+        return new CollectorRelease(type, version, checksum, signature, SigningKeyId, "RSA-PSS-SHA256", sql);
+    }
+
+    /// <summary>
+    /// Signs RSA-PSS-SHA256 over the label line, type, version, lowercase hex checksum and the
+    /// script, which must already have LF line endings, joined by LF: the payload the agent verifies.
+    /// </summary>
+    public static (string Checksum, string Signature) Sign(string type, string version, string sql, string privateKeyPem)
+    {
         var checksum = Sha256Hex(sql);
         using var rsa = RSA.Create();
-        rsa.ImportFromPem(File.ReadAllText(Path.Combine(files, "collector_signing_private.pem")));
+        rsa.ImportFromPem(privateKeyPem);
         var payload = Encoding.UTF8.GetBytes($"BelmeRen-Collector-v1\n{type}\n{version}\n{checksum}\n{sql}");
-        var signature = Convert.ToBase64String(rsa.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pss));
-        return new CollectorRelease(type, version, checksum, signature, SigningKeyId, "RSA-PSS-SHA256", sql);
+        return (checksum, Convert.ToBase64String(rsa.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pss)));
     }
 
     private static string Sha256Hex(string value) =>

@@ -197,7 +197,8 @@ public sealed class TdsStandIn : IDisposable
     /// </summary>
     private byte[] Batch(byte[] payload)
     {
-        var text = Encoding.Unicode.GetString(payload, BitConverter.ToInt32(payload, 0), payload.Length - BitConverter.ToInt32(payload, 0));
+        var headersLength = BitConverter.ToInt32(payload, 0);
+        var text = Encoding.Unicode.GetString(payload, headersLength, payload.Length - headersLength);
         var reply = new TokenWriter();
         if (text.Trim() == UserDatabasesQuery)
         {
