@@ -192,10 +192,10 @@ public sealed class CollectorRunner
         // application directory. Any other type, or a missing file, ends in FileNotFoundException.
         var embeddedName = collectorType switch
         {
-            "realtime" => "embedded\\01_realtime_collect.sql",
-            "daily" => "embedded\\02_daily_collect.sql",
-            "weekly" => "embedded\\03_weekly_collect.sql",
-            "monthly" => "embedded\\04_monthly_collect.sql",
+            "realtime" => AgentConstants.EmbeddedRealtimeCollector,
+            "daily" => AgentConstants.EmbeddedDailyCollector,
+            "weekly" => AgentConstants.EmbeddedWeeklyCollector,
+            "monthly" => AgentConstants.EmbeddedMonthlyCollector,
             _ => null
         };
         if (embeddedName is not null)

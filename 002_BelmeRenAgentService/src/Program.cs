@@ -16,7 +16,7 @@ if (args.Length >= 2 && args[0].Equals("protect", StringComparison.OrdinalIgnore
 var builder = Host.CreateDefaultBuilder(args)
     .UseWindowsService(options =>
     {
-        options.ServiceName = "BelmeRenAgent";
+        options.ServiceName = AgentConstants.ServiceName;
     })
     .ConfigureServices(services =>
     {
