@@ -203,8 +203,7 @@ public sealed class CollectorRunner
             var embeddedPath = Path.Combine(AppContext.BaseDirectory, embeddedName.Replace('\\', Path.DirectorySeparatorChar));
             if (File.Exists(embeddedPath))
             {
-                var sql = await File.ReadAllTextAsync(embeddedPath, cancellationToken);
-                return sql;
+                return await File.ReadAllTextAsync(embeddedPath, cancellationToken);
             }
         }
         throw new FileNotFoundException("Collector SQL not found: " + collectorType);
@@ -408,8 +407,7 @@ public sealed class CollectorRunner
         // Signs over the recomputed lowercase hex checksum rather than the stored one, so a
         // signature only verifies if it was made over lowercase hex.
         var payload = SignaturePayload(package.CollectorType, package.Version, checksum, sql);
-        var verified = rsa.VerifyData(payload, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pss);
-        if (!verified)
+        if (!rsa.VerifyData(payload, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pss))
         {
             throw new InvalidOperationException("Collector signature mismatch: " + expectedCollectorType);
         }
@@ -429,7 +427,7 @@ public sealed class CollectorRunner
     /// </summary>
     public static string Sha256Hex(string value)
     {
-        var bytes = System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(NormalizeLineEndings(value)));
+        var bytes = SHA256.HashData(Encoding.UTF8.GetBytes(NormalizeLineEndings(value)));
         return Convert.ToHexString(bytes).ToLowerInvariant();
     }
 
