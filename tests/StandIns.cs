@@ -148,7 +148,7 @@ public sealed class StandIns : IAsyncDisposable
         {
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
             var configuration = Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(AppContext.BaseDirectory)));
-            start.ArgumentList.Add(Path.Combine(RepoRoot, "002_BelmeRenAgentService", "src", "bin", configuration!, "net10.0", "BelmeRen.Agent.Service.dll"));
+            start.ArgumentList.Add(Path.Combine(RepoRoot, "BelmeRenAgentService", "src", "bin", configuration!, "net10.0", "BelmeRen.Agent.Service.dll"));
             args.ToList().ForEach(start.ArgumentList.Add);
             _process = Process.Start(start)!;
             _process.OutputDataReceived += (_, e) => Append(e.Data);

@@ -10,8 +10,8 @@ if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || ! command
         libmono-system-net-http4.0-cil ca-certificates-mono xvfb xauth
 fi
 bash "$root/stubs/make-cert.sh"
-dotnet build "$root/001_ConfigTool/src" -v q -nologo
-exe="$root/001_ConfigTool/src/bin/Debug/net48/BelmeRen.Agent.ConfigTool.exe"
+dotnet build "$root/ConfigTool/src" -v q -nologo
+exe="$root/ConfigTool/src/bin/Debug/net48/BelmeRen.Agent.ConfigTool.exe"
 if [ -n "${DISPLAY:-}" ]; then
     exec mono "$exe"
 fi
