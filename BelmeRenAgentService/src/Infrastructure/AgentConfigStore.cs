@@ -7,6 +7,12 @@ namespace BelmeRen.Agent.Service.Infrastructure;
 
 public sealed class AgentConfigStore
 {
+    /// <summary>
+    /// Creates the data and cache folders, so the offline queue can open its file on a first run,
+    /// before anything has loaded config.json.
+    /// </summary>
+    public AgentConfigStore() => Directory.CreateDirectory(CacheDirectory);
+
     public string CacheDirectory => Path.Combine(ConfigTool.AgentConfigStore.DataDirectory, "cache");
 
     public string QueuePath => Path.Combine(ConfigTool.AgentConfigStore.DataDirectory, "offline-queue.db");
