@@ -18,6 +18,7 @@ public sealed class ConfigStoreTests
     [Fact]
     public void Load_FirstRunWritesDefaults_AndSecretsReachTheFileOnlyProtected()
     {
+        Directory.CreateDirectory(AgentConfigStore.DataDirectory);
         File.Delete(AgentConfigStore.ConfigPath);
 
         var config = AgentConfigStore.Load();

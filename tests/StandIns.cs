@@ -66,6 +66,7 @@ public sealed class StandIns : IAsyncDisposable
     /// </summary>
     public AgentConfig WriteConfig(string? licenceKey = null)
     {
+        Directory.CreateDirectory(AgentConfigStore.DataDirectory);
         File.Delete(AgentConfigStore.ConfigPath);
         File.Delete(new BelmeRen.Agent.Service.Infrastructure.AgentConfigStore().QueuePath);
         var config = Config(licenceKey);
